@@ -765,6 +765,8 @@ namespace BazaarLoadout
             {
                 Destroy(parent.GetChild(i).gameObject);
             }
+            // Destroy waits for the end of the frame; what is built next must not count them.
+            parent.DetachChildren();
         }
 
         private static RectTransform CreateChildRect(string name, Transform parent)

@@ -1,6 +1,5 @@
 using R2API;
 using RoR2;
-using RoR2.Navigation;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
