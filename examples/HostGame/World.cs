@@ -81,18 +81,20 @@ namespace HostGame
             };
             Local = Players[join ? 1 : 0];
 
+            if (!join)
+            {
+                Link.Host(port);
+            }
+            else if (!Link.Join(port))
+            {
+                Say($"No host answered on port {port}; playing unconnected.");
+            }
             new GameObject("BepInEx_Manager").AddComponent<Plugin>();
-
             if (join)
             {
-                if (!Link.Join(port))
-                {
-                    Say($"No host answered on port {port}; playing unconnected.");
-                }
                 return;
             }
 
-            Link.Host(port);
             foreach (NetworkUser user in Players)
             {
                 user.master.Respawn(new Vector3(2f * (user.netId.Value - 1), 0f, 0f), Quaternion.identity);
