@@ -24,13 +24,11 @@ namespace R2API.Utils
 {
     public enum CompatibilityLevel
     {
-        NoNeedForSync,
         EveryoneMustHaveMod
     }
 
     public enum VersionStrictness
     {
-        DifferentModVersionsAreOk,
         EveryoneNeedSameModVersion
     }
 

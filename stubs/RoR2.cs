@@ -442,9 +442,6 @@ namespace RoR2
     {
         public enum HighlightColor
         {
-            interactive,
-            teleporter,
-            pickup,
             custom
         }
 
@@ -468,7 +465,6 @@ namespace RoR2
     public enum Interactability
     {
         Disabled,
-        ConditionsNotMet,
         Available
     }
 

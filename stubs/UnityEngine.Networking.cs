@@ -14,12 +14,6 @@ namespace UnityEngine.Networking
         }
 
         public uint Value { get; }
-
-        public static bool operator ==(NetworkInstanceId a, NetworkInstanceId b) => a.Value == b.Value;
-        public static bool operator !=(NetworkInstanceId a, NetworkInstanceId b) => a.Value != b.Value;
-        public override bool Equals(object other) => other is NetworkInstanceId id && id == this;
-        public override int GetHashCode() => (int)Value;
-        public override string ToString() => Value.ToString();
     }
 
     public class NetworkBehaviour : MonoBehaviour

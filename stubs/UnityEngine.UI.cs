@@ -55,11 +55,7 @@ namespace UnityEngine.EventSystems
 
     public enum EventTriggerType
     {
-        PointerEnter,
-        PointerExit,
-        PointerDown,
-        PointerUp,
-        PointerClick
+        PointerEnter
     }
 
     public class EventSystem : MonoBehaviour
@@ -117,15 +113,12 @@ namespace UnityEngine.UI
     {
         public enum ScaleMode
         {
-            ConstantPixelSize,
             ScaleWithScreenSize
         }
 
         public enum ScreenMatchMode
         {
-            MatchWidthOrHeight,
-            Expand,
-            Shrink
+            MatchWidthOrHeight
         }
 
         public ScaleMode uiScaleMode;
@@ -138,15 +131,12 @@ namespace UnityEngine.UI
     {
         public enum MovementType
         {
-            Unrestricted,
-            Elastic,
             Clamped
         }
 
         public enum ScrollbarVisibility
         {
-            Permanent,
-            AutoHide
+            Permanent
         }
 
         public bool horizontal;
@@ -162,8 +152,6 @@ namespace UnityEngine.UI
     {
         public enum FitMode
         {
-            Unconstrained,
-            MinSize,
             PreferredSize
         }
 
@@ -205,9 +193,7 @@ namespace UnityEngine.UI
     {
         public enum Constraint
         {
-            Flexible,
-            FixedColumnCount,
-            FixedRowCount
+            FixedColumnCount
         }
 
         public Vector2 cellSize;
@@ -236,7 +222,6 @@ namespace TMPro
 
     public enum TextOverflowModes
     {
-        Overflow,
         Ellipsis
     }
 

@@ -41,11 +41,6 @@ namespace UnityEngine
             return System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
         }
 
-        public override string ToString()
-        {
-            return name;
-        }
-
         // Deferred to the end of the frame, as in Unity.
         public static void Destroy(Object obj)
         {
@@ -535,10 +530,7 @@ namespace UnityEngine
     public enum KeyCode
     {
         None = 0,
-        Tab = 9,
-        Return = 13,
-        Escape = 27,
-        Space = 32
+        Escape = 27
     }
 
     public static class Input
@@ -559,17 +551,13 @@ namespace UnityEngine
 
     public enum PrimitiveType
     {
-        Sphere,
-        Capsule,
-        Cylinder,
         Cube
     }
 
     public enum QueryTriggerInteraction
     {
         UseGlobal,
-        Ignore,
-        Collide
+        Ignore
     }
 
     public struct RaycastHit
@@ -647,16 +635,12 @@ namespace UnityEngine
 
     public enum LightType
     {
-        Spot,
-        Directional,
         Point
     }
 
     public enum LightShadows
     {
-        None,
-        Hard,
-        Soft
+        None
     }
 
     public class Light : Behaviour
@@ -670,9 +654,7 @@ namespace UnityEngine
 
     public enum RenderMode
     {
-        ScreenSpaceOverlay,
-        ScreenSpaceCamera,
-        WorldSpace
+        ScreenSpaceOverlay
     }
 
     public class Canvas : Behaviour
@@ -696,12 +678,8 @@ namespace UnityEngine
 
     public enum TextAnchor
     {
-        UpperLeft,
         UpperCenter,
-        UpperRight,
-        MiddleLeft,
-        MiddleCenter,
-        MiddleRight
+        MiddleLeft
     }
 
     public sealed class Coroutine

@@ -85,12 +85,7 @@ namespace BazaarLoadout.Tests
         {
             using (var host = new Host())
             {
-                host.Type("stage bazaar");
-                host.Type("bl_station_here");
-                Assert.True(host.Saw("Station moved"));
-                var play = new Play(join: true, port: host.Port);
-                Assert.True(play.Until(() => Game.Objects.Any(o => o.name == "StationVisual")));
-
+                Play play = Join(host);
                 play.Run("use");
                 Assert.True(play.Until(() => LoadoutUI.IsOpen));
                 string ui = play.Run("ui");
@@ -230,11 +225,7 @@ namespace BazaarLoadout.Tests
         {
             using (var host = new Host())
             {
-                host.Type("stage bazaar");
-                host.Type("bl_station_here");
-                Assert.True(host.Saw("Station moved"));
-                var play = new Play(join: true, port: host.Port);
-                Assert.True(play.Until(() => Game.Objects.Any(o => o.name == "StationVisual")));
+                Play play = Join(host);
                 Apply(play, "Survivor_Dante");
                 Assert.True(play.Until(() => Game.Objects.Any(o => o.name == "DanteStyleMeter")));
                 play.Seconds(2.5f);
@@ -242,6 +233,17 @@ namespace BazaarLoadout.Tests
                 play.Frames(3);
                 Assert.DoesNotContain(Game.Objects, o => o.name == "DanteStyleMeter");
             }
+        }
+
+        // Bob joins a host that has put the station at Alex's feet.
+        static Play Join(Host host)
+        {
+            host.Type("stage bazaar");
+            host.Type("bl_station_here");
+            Assert.True(host.Saw("Station moved"));
+            var play = new Play(join: true, port: host.Port);
+            Assert.True(play.Until(() => Game.Objects.Any(o => o.name == "StationVisual")));
+            return play;
         }
 
         static void Apply(Play play, string survivor)
