@@ -109,18 +109,19 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            var entry = new ConfigEntry<T>(this, section, key, defaultValue, description);
+            T value = defaultValue;
             if (stored.TryGetValue(section + "." + key, out string text))
             {
                 try
                 {
-                    entry.Value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
+                    value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
                 }
                 catch (FormatException)
                 {
                     Console.WriteLine($"[Warning:   BepInEx] {section}.{key}: '{text}' is not a {typeof(T).Name}; using the default.");
                 }
             }
+            var entry = new ConfigEntry<T>(this, section, key, defaultValue, value, description);
             entries.Add(entry);
             Save();
             return entry;
@@ -167,13 +168,14 @@ namespace BepInEx.Configuration
         readonly ConfigFile file;
         T value;
 
-        internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, string description)
+        internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, T value, string description)
         {
             this.file = file;
             Section = section;
             Key = key;
             Description = description;
-            DefaultValue = value = defaultValue;
+            DefaultValue = defaultValue;
+            this.value = value;
         }
 
         internal override Type SettingType => typeof(T);

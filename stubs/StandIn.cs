@@ -129,8 +129,7 @@ namespace StandIn
 
         static List<MonoBehaviour> Running()
         {
-            return all.Where(o => o.inScene && o && o.activeInHierarchy)
-                .SelectMany(o => o.components.OfType<MonoBehaviour>())
+            return Objects.SelectMany(o => o.components.OfType<MonoBehaviour>())
                 .Where(b => b.awoken && b.enabled && b).ToList();
         }
 

@@ -55,7 +55,7 @@ namespace HostGame
                     break;
                 case "hover":
                     EventTrigger trigger = Named(rest)?.GetComponent<EventTrigger>();
-                    foreach (EventTrigger.Entry entry in trigger ? trigger.triggers : new System.Collections.Generic.List<EventTrigger.Entry>())
+                    foreach (EventTrigger.Entry entry in trigger ? trigger.triggers.ToArray() : new EventTrigger.Entry[0])
                     {
                         if (entry.eventID == EventTriggerType.PointerEnter)
                         {
