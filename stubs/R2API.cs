@@ -81,10 +81,14 @@ namespace R2API.Networking
             return hash;
         }
 
-        internal static void Deliver(NetworkReader reader)
+        // On the server, the connection the message being handled came from; null for its own.
+        public static NetworkConnection Sender { get; private set; }
+
+        internal static void Deliver(NetworkReader reader, NetworkConnection from)
         {
             var message = (INetMessage)Activator.CreateInstance(types[reader.ReadInt32()]);
             message.Deserialize(reader);
+            Sender = from;
             message.OnReceived();
         }
     }

@@ -426,10 +426,12 @@ namespace StandIn
             Destroy,
             Command,
             Interact,
-            Stage
+            Stage,
+            Player
         }
 
         static readonly List<Stream> peers = new List<Stream>();
+        static readonly Dictionary<Stream, NetworkConnection> connections = new Dictionary<Stream, NetworkConnection>();
         static readonly ConcurrentQueue<(Stream from, byte[] frame)> inbox = new ConcurrentQueue<(Stream, byte[])>();
         static readonly List<IDisposable> open = new List<IDisposable>();
 
@@ -461,6 +463,11 @@ namespace StandIn
                 peers.Add(client.GetStream());
                 open.Add(client);
                 Background(() => Read(client.GetStream()));
+                // Tells the host which player this machine is.
+                foreach (NetworkUser user in NetworkUser.readOnlyInstancesList.Where(user => user.localUser != null))
+                {
+                    Write(client.GetStream(), Frame(Kind.Player, w => w.Write(user.netId)));
+                }
                 return true;
             }
             catch (SocketException)
@@ -477,6 +484,7 @@ namespace StandIn
             }
             open.Clear();
             peers.Clear();
+            connections.Clear();
             while (inbox.TryDequeue(out _))
             {
             }
@@ -525,6 +533,7 @@ namespace StandIn
                 if (item.frame == null)
                 {
                     peers.Add(item.from);
+                    connections[item.from] = new NetworkConnection();
                     Console.WriteLine("A player joined.");
                     SendWorld(item.from);
                 }
@@ -532,12 +541,18 @@ namespace StandIn
                 {
                     if (peers.Remove(item.from))
                     {
+                        // Its player is free for the next machine that joins.
+                        foreach (NetworkUser user in NetworkUser.readOnlyInstancesList.Where(user => user.connectionToClient == connections.GetValueOrDefault(item.from)))
+                        {
+                            user.connectionToClient = null;
+                        }
+                        connections.Remove(item.from);
                         Console.WriteLine(NetworkServer.active ? "A player left." : "Lost the link to the host.");
                     }
                 }
                 else
                 {
-                    Handle(item.frame);
+                    Handle(item.frame, connections.GetValueOrDefault(item.from));
                 }
             }
         }
@@ -558,13 +573,14 @@ namespace StandIn
             }
         }
 
-        internal static void Handle(byte[] frame)
+        // from: the joined machine that sent it, on the server; null when sent here.
+        internal static void Handle(byte[] frame, NetworkConnection from = null)
         {
             var reader = new NetworkReader(frame);
             switch ((Kind)reader.ReadByte())
             {
                 case Kind.Message:
-                    NetworkingAPI.Deliver(reader);
+                    NetworkingAPI.Deliver(reader, from);
                     break;
                 case Kind.Spawn:
                     Spawn(reader);
@@ -586,6 +602,13 @@ namespace StandIn
                     break;
                 case Kind.Stage:
                     Game.StartStage(reader.ReadString());
+                    break;
+                case Kind.Player:
+                    NetworkUser player = Find<NetworkUser>(reader.ReadNetworkId());
+                    if (player && player.localUser == null && player.connectionToClient == null)
+                    {
+                        player.connectionToClient = from;
+                    }
                     break;
             }
         }
