@@ -466,7 +466,7 @@ namespace StandIn
                 // Tells the host which player this machine is.
                 foreach (NetworkUser user in NetworkUser.readOnlyInstancesList.Where(user => user.localUser != null))
                 {
-                    Write(client.GetStream(), Frame(Kind.Player, w => w.Write(user.netId)));
+                    Send(Frame(Kind.Player, w => w.Write(user.netId)));
                 }
                 return true;
             }
@@ -542,11 +542,11 @@ namespace StandIn
                     if (peers.Remove(item.from))
                     {
                         // Its player is free for the next machine that joins.
-                        foreach (NetworkUser user in NetworkUser.readOnlyInstancesList.Where(user => user.connectionToClient == connections.GetValueOrDefault(item.from)))
+                        connections.Remove(item.from, out NetworkConnection left);
+                        foreach (NetworkUser user in NetworkUser.readOnlyInstancesList.Where(user => user.connectionToClient == left))
                         {
                             user.connectionToClient = null;
                         }
-                        connections.Remove(item.from);
                         Console.WriteLine(NetworkServer.active ? "A player left." : "Lost the link to the host.");
                     }
                 }
