@@ -81,14 +81,10 @@ namespace R2API.Networking
             return hash;
         }
 
-        // On the server, the connection the message being handled came from; null for its own.
-        public static NetworkConnection Sender { get; private set; }
-
-        internal static void Deliver(NetworkReader reader, NetworkConnection from)
+        internal static void Deliver(NetworkReader reader)
         {
             var message = (INetMessage)Activator.CreateInstance(types[reader.ReadInt32()]);
             message.Deserialize(reader);
-            Sender = from;
             message.OnReceived();
         }
     }

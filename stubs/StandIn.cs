@@ -426,12 +426,10 @@ namespace StandIn
             Destroy,
             Command,
             Interact,
-            Stage,
-            Player
+            Stage
         }
 
         static readonly List<Stream> peers = new List<Stream>();
-        static readonly Dictionary<Stream, NetworkConnection> connections = new Dictionary<Stream, NetworkConnection>();
         static readonly ConcurrentQueue<(Stream from, byte[] frame)> inbox = new ConcurrentQueue<(Stream, byte[])>();
         static readonly List<IDisposable> open = new List<IDisposable>();
 
@@ -463,11 +461,6 @@ namespace StandIn
                 peers.Add(client.GetStream());
                 open.Add(client);
                 Background(() => Read(client.GetStream()));
-                // Tells the host which player this machine is.
-                foreach (NetworkUser user in NetworkUser.readOnlyInstancesList.Where(user => user.localUser != null))
-                {
-                    Send(Frame(Kind.Player, w => w.Write(user.netId)));
-                }
                 return true;
             }
             catch (SocketException)
@@ -484,7 +477,6 @@ namespace StandIn
             }
             open.Clear();
             peers.Clear();
-            connections.Clear();
             while (inbox.TryDequeue(out _))
             {
             }
@@ -533,7 +525,6 @@ namespace StandIn
                 if (item.frame == null)
                 {
                     peers.Add(item.from);
-                    connections[item.from] = new NetworkConnection();
                     Console.WriteLine("A player joined.");
                     SendWorld(item.from);
                 }
@@ -541,18 +532,12 @@ namespace StandIn
                 {
                     if (peers.Remove(item.from))
                     {
-                        // Its player is free for the next machine that joins.
-                        connections.Remove(item.from, out NetworkConnection left);
-                        foreach (NetworkUser user in NetworkUser.readOnlyInstancesList.Where(user => user.connectionToClient == left))
-                        {
-                            user.connectionToClient = null;
-                        }
                         Console.WriteLine(NetworkServer.active ? "A player left." : "Lost the link to the host.");
                     }
                 }
                 else
                 {
-                    Handle(item.frame, connections.GetValueOrDefault(item.from));
+                    Handle(item.frame);
                 }
             }
         }
@@ -573,14 +558,13 @@ namespace StandIn
             }
         }
 
-        // from: the joined machine that sent it, on the server; null when sent here.
-        internal static void Handle(byte[] frame, NetworkConnection from = null)
+        internal static void Handle(byte[] frame)
         {
             var reader = new NetworkReader(frame);
             switch ((Kind)reader.ReadByte())
             {
                 case Kind.Message:
-                    NetworkingAPI.Deliver(reader, from);
+                    NetworkingAPI.Deliver(reader);
                     break;
                 case Kind.Spawn:
                     Spawn(reader);
@@ -602,13 +586,6 @@ namespace StandIn
                     break;
                 case Kind.Stage:
                     Game.StartStage(reader.ReadString());
-                    break;
-                case Kind.Player:
-                    NetworkUser player = Find<NetworkUser>(reader.ReadNetworkId());
-                    if (player && player.localUser == null && player.connectionToClient == null)
-                    {
-                        player.connectionToClient = from;
-                    }
                     break;
             }
         }

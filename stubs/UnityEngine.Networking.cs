@@ -1,6 +1,6 @@
 // Stand-in for Unity's networking (UnityEngine.Networking): the server flag, network ids, spawned
-// objects, joined machines' connections and the byte writer and reader messages travel in.
-// StandIn.Link carries them between machines. Not Unity's code.
+// objects and the byte writer and reader messages travel in. StandIn.Link carries them between
+// machines. Not Unity's code.
 using System.Collections.Generic;
 using System.IO;
 
@@ -16,17 +16,9 @@ namespace UnityEngine.Networking
         public uint Value { get; }
     }
 
-    // A joined machine's link, as the server sees it.
-    public class NetworkConnection
-    {
-    }
-
     public class NetworkBehaviour : MonoBehaviour
     {
         public NetworkInstanceId netId => new NetworkInstanceId(gameObject.netId);
-
-        // On the server, the joined machine this object belongs to; null for the host's own.
-        public NetworkConnection connectionToClient { get; internal set; }
     }
 
     public static class NetworkServer

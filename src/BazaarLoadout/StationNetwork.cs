@@ -71,13 +71,6 @@ namespace BazaarLoadout
                 return;
             }
 
-            // Only the player's own machine may ask for their loadout.
-            if (user.connectionToClient != NetworkingAPI.Sender)
-            {
-                Plugin.Log.LogWarning("Loadout request for " + user.userName + " from another player was ignored.");
-                return;
-            }
-
             bool ok = TryApplyRemote(user, body, variants, skin, out string message);
             string summary = user.userName;
 
