@@ -8,7 +8,7 @@ namespace BazaarLoadout
 {
     internal static class Commands
     {
-        [global::RoR2.ConCommand(commandName = "bl_body", flags = global::RoR2.ConVarFlags.ExecuteOnServer, helpText = "Change your survivor mid-run. Usage: bl_body <name>")]
+        [ConCommand(commandName = "bl_body", flags = ConVarFlags.ExecuteOnServer, helpText = "Change your survivor mid-run. Usage: bl_body <name>")]
         private static void CCBody(ConCommandArgs args)
         {
             if (!HostOnly(args, "bl_body"))
@@ -48,7 +48,7 @@ namespace BazaarLoadout
             }
         }
 
-        [global::RoR2.ConCommand(commandName = "bl_skill", flags = global::RoR2.ConVarFlags.ExecuteOnServer, helpText = "Change one skill slot. Usage: bl_skill <slot> <variant>")]
+        [ConCommand(commandName = "bl_skill", flags = ConVarFlags.ExecuteOnServer, helpText = "Change one skill slot. Usage: bl_skill <slot> <variant>")]
         private static void CCSkill(ConCommandArgs args)
         {
             if (!HostOnly(args, "bl_skill"))
@@ -84,7 +84,7 @@ namespace BazaarLoadout
             }
         }
 
-        [global::RoR2.ConCommand(commandName = "bl_ui", flags = global::RoR2.ConVarFlags.ExecuteOnServer, helpText = "Open the loadout station UI without walking to the station.")]
+        [ConCommand(commandName = "bl_ui", flags = ConVarFlags.ExecuteOnServer, helpText = "Open the loadout station UI without walking to the station.")]
         private static void CCUI(ConCommandArgs args)
         {
             if (!HostOnly(args, "bl_ui"))
@@ -102,7 +102,7 @@ namespace BazaarLoadout
             LoadoutUI.Toggle(user);
         }
 
-        [global::RoR2.ConCommand(commandName = "bl_skin", flags = global::RoR2.ConVarFlags.ExecuteOnServer, helpText = "Change your skin. Usage: bl_skin <index>")]
+        [ConCommand(commandName = "bl_skin", flags = ConVarFlags.ExecuteOnServer, helpText = "Change your skin. Usage: bl_skin <index>")]
         private static void CCSkin(ConCommandArgs args)
         {
             if (!HostOnly(args, "bl_skin"))
@@ -135,7 +135,7 @@ namespace BazaarLoadout
             }
         }
 
-        [global::RoR2.ConCommand(commandName = "bl_list", flags = global::RoR2.ConVarFlags.None, helpText = "List every survivor you can swap into.")]
+        [ConCommand(commandName = "bl_list", flags = ConVarFlags.None, helpText = "List every survivor you can swap into.")]
         private static void CCList(ConCommandArgs args)
         {
             if (!HostOnly(args, "bl_list"))
@@ -153,7 +153,7 @@ namespace BazaarLoadout
             Print(sb.ToString());
         }
 
-        [global::RoR2.ConCommand(commandName = "bl_skills", flags = global::RoR2.ConVarFlags.ExecuteOnServer, helpText = "List skill slots and variants for your current survivor.")]
+        [ConCommand(commandName = "bl_skills", flags = ConVarFlags.ExecuteOnServer, helpText = "List skill slots and variants for your current survivor.")]
         private static void CCSkills(ConCommandArgs args)
         {
             if (!HostOnly(args, "bl_skills"))
@@ -186,7 +186,7 @@ namespace BazaarLoadout
             Print(sb.ToString());
         }
 
-        [global::RoR2.ConCommand(commandName = "bl_skins", flags = global::RoR2.ConVarFlags.ExecuteOnServer, helpText = "List skins for your current survivor.")]
+        [ConCommand(commandName = "bl_skins", flags = ConVarFlags.ExecuteOnServer, helpText = "List skins for your current survivor.")]
         private static void CCSkins(ConCommandArgs args)
         {
             if (!HostOnly(args, "bl_skins"))
@@ -213,7 +213,7 @@ namespace BazaarLoadout
             Print(sb.ToString());
         }
 
-        [global::RoR2.ConCommand(commandName = "bl_station_here", flags = global::RoR2.ConVarFlags.ExecuteOnServer, helpText = "Move the station to where you are standing and save that position to config.")]
+        [ConCommand(commandName = "bl_station_here", flags = ConVarFlags.ExecuteOnServer, helpText = "Move the station to where you are standing and save that position to config.")]
         private static void CCStationHere(ConCommandArgs args)
         {
             if (!HostOnly(args, "bl_station_here"))
@@ -239,7 +239,7 @@ namespace BazaarLoadout
             Print($"Station moved to {Plugin.StationPosition.Value} (yaw {yaw:0.#}) and saved to config.");
         }
 
-        [global::RoR2.ConCommand(commandName = "bl_station_clear", flags = global::RoR2.ConVarFlags.ExecuteOnServer, helpText = "Forget the saved station position and go back to auto-placement.")]
+        [ConCommand(commandName = "bl_station_clear", flags = ConVarFlags.ExecuteOnServer, helpText = "Forget the saved station position and go back to auto-placement.")]
         private static void CCStationClear(ConCommandArgs args)
         {
             if (!HostOnly(args, "bl_station_clear"))
