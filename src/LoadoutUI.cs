@@ -192,9 +192,8 @@ namespace BazaarLoadout
 
             CreateLabel("Title", window, "LOADOUT STATION", 34f, FontStyles.Bold, 46f);
 
-            var survivorHeader = CreateHeaderRow(window, "SurvivorHeader", "Survivor",
+            lockedSurvivorCheckbox = CreateHeaderRow(window, "SurvivorHeader", "Survivor",
                 "Show locked characters", OnToggleShowLockedSurvivors);
-            lockedSurvivorCheckbox = survivorHeader;
 
             survivorContent = CreateScrollArea(window, "SurvivorArea", out survivorAreaElement, true);
             // The grid gets at least the full viewport width, and more if its
@@ -209,9 +208,8 @@ namespace BazaarLoadout
             grid.childAlignment = TextAnchor.UpperCenter;
 
             // Sits above the loadout rows and under them there is the action row.
-            var loadoutHeader = CreateHeaderRow(window, "LoadoutHeader", "Skills and Skins",
+            lockedChoiceCheckbox = CreateHeaderRow(window, "LoadoutHeader", "Skills and Skins",
                 "Show locked skills & skins", OnToggleShowLockedChoices);
-            lockedChoiceCheckbox = loadoutHeader;
 
             loadoutContent = CreateScrollArea(window, "LoadoutArea", out loadoutAreaElement, true);
             var rows = loadoutContent.gameObject.AddComponent<VerticalLayoutGroup>();
@@ -415,9 +413,8 @@ namespace BazaarLoadout
                 label.fontSizeMax = 16f;
                 if (!unlocked) { label.color = DimTextColor; }
 
-                var captured = bodyIndex;
-                button.onClick.AddListener(() => OnSurvivorClicked(captured));
-                survivorEntries.Add(new SurvivorEntry { background = background, bodyIndex = captured });
+                button.onClick.AddListener(() => OnSurvivorClicked(bodyIndex));
+                survivorEntries.Add(new SurvivorEntry { background = background, bodyIndex = bodyIndex });
             }
             ApplyLayout();
         }
@@ -571,10 +568,7 @@ namespace BazaarLoadout
 
             var button = buttonObject.gameObject.AddComponent<Button>();
             button.targetGraphic = background;
-            int capturedSlot = slot;
-            int capturedIndex = index;
-            string capturedName = name;
-            button.onClick.AddListener(() => OnChoiceClicked(capturedSlot, capturedIndex, capturedName, unlocked));
+            button.onClick.AddListener(() => OnChoiceClicked(slot, index, name, unlocked));
 
             // The name shows in the status line while the pointer is over the
             // button.

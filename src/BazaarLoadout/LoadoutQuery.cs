@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
 using RoR2;
 using RoR2.Skills;
 using UnityEngine;
@@ -208,8 +207,7 @@ namespace BazaarLoadout
             }
 
             // Any local user's profile will do.
-            ReadOnlyCollection<LocalUser> localUsers = LocalUserManager.readOnlyLocalUsersList;
-            foreach (LocalUser localUser in localUsers)
+            foreach (LocalUser localUser in LocalUserManager.readOnlyLocalUsersList)
             {
                 if (localUser?.userProfile != null && localUser.userProfile.HasUnlockable(unlockable))
                 {

@@ -72,11 +72,10 @@ namespace BazaarLoadout
             }
 
             bool ok = TryApplyRemote(user, body, variants, skin, out string message);
-            string summary = user.userName;
 
             if (ok)
             {
-                Plugin.Log.LogInfo(summary + " swapped to " + BodyCatalog.GetBodyName(body) + " at the station.");
+                Plugin.Log.LogInfo(user.userName + " swapped to " + BodyCatalog.GetBodyName(body) + " at the station.");
                 if (!string.IsNullOrEmpty(SwapService.LastNotice))
                 {
                     message = SwapService.LastNotice;
@@ -84,7 +83,7 @@ namespace BazaarLoadout
             }
             else
             {
-                Plugin.Log.LogInfo("Refused " + summary + "'s loadout request: " + message);
+                Plugin.Log.LogInfo("Refused " + user.userName + "'s loadout request: " + message);
             }
 
             new ApplyResultMessage(userId, ok, message ?? "").Send(NetworkDestination.Clients);

@@ -209,10 +209,9 @@ namespace BazaarLoadout
         public static Vector3 DropToGround(Vector3 position)
         {
             Vector3 start = position + Vector3.up * 8f;
-            Vector3 direction = Vector3.down;
             const float distance = 60f;
 
-            if (Physics.Raycast(start, direction, out RaycastHit hit, distance,
+            if (Physics.Raycast(start, Vector3.down, out RaycastHit hit, distance,
                     LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
             {
                 return hit.point;
