@@ -509,7 +509,7 @@ namespace BazaarLoadout
             container.offsetMax = new Vector2(-GridPadding, -6f);
 
             var hLayout = container.gameObject.AddComponent<HorizontalLayoutGroup>();
-            hLayout.spacing = 6f;
+            hLayout.spacing = GridSpacing;
             hLayout.childControlWidth = true;
             hLayout.childControlHeight = true;
             hLayout.childForceExpandWidth = false;
@@ -532,7 +532,7 @@ namespace BazaarLoadout
                 if (!choices || choices.childCount == 0) { continue; }
 
                 float needed = RowLabelWidth + (choices.childCount * ChoiceSize)
-                    + ((choices.childCount - 1) * 6f) + 16f + GridPadding;
+                    + ((choices.childCount - 1) * GridSpacing) + 16f + GridPadding;
                 width = Mathf.Max(width, needed);
             }
 
